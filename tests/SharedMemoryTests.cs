@@ -1,0 +1,66 @@
+namespace Jack_Kinect.Tests
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Runtime.Loader;
+    using System.Text;
+    using Xunit;
+
+    /// <summary>
+    /// Writes through SharedMemory.Instance, one object for the whole run, and reads the sections
+    /// back as another process would, from their POSIX shared memory objects.
+    /// </summary>
+    public class SharedMemoryTests
+    {
+        private static string Read(string section)
+        {
+            return Encoding.Unicode.GetString(File.ReadAllBytes("/dev/shm/" + section));
+        }
+
+        private static int MappedSections()
+        {
+            return File.ReadLines("/proc/self/maps").Count(l => l.Contains("/dev/shm/Local_Jack_"));
+        }
+
+        [Fact]
+        public void SpeechCommandCarriesCountThatMovesOnWhenRepeated()
+        {
+            SharedMemory.Instance.WriteSpeechCommand(7);
+            string[] first = Read("Local_Jack_Speech").Split(' ');
+            SharedMemory.Instance.WriteSpeechCommand(7);
+
+            Assert.Equal("7", first[1]);
+            Assert.StartsWith((uint.Parse(first[0]) + 1) + " 7       ", Read("Local_Jack_Speech"));
+        }
+
+        [Fact]
+        public void SkeletonFrameCarriesCountLengthAndValues()
+        {
+            SharedMemory.Instance.WriteSkeletonData(new[] { 0.5f, -1.25f, 2f });
+            string text = Read("Local_Jack_SkelData");
+            uint count = uint.Parse(text.Split(' ')[0]);
+            SharedMemory.Instance.WriteSkeletonData(new float[0]);
+
+            Assert.StartsWith($"{count} 3 {0.5f} {-1.25f} {2f} ", text);
+            Assert.StartsWith($"{count + 1} 0 ", Read("Local_Jack_SkelData"));
+        }
+
+        [Fact]
+        public void FirstUseMapsBothSectionsAndDisposeReleasesThem()
+        {
+            // A fresh load of the assembly gets an instance of its own beside the shared one.
+            var context = new AssemblyLoadContext(null, true);
+            Type type = context.LoadFromAssemblyPath(typeof(SharedMemory).Assembly.Location).GetType(typeof(SharedMemory).FullName);
+            int before = MappedSections();
+
+            var instance = (IDisposable)type.GetProperty("Instance").GetValue(null);
+            int opened = MappedSections();
+            instance.Dispose();
+            context.Unload();
+
+            Assert.Equal(before + 2, opened);
+            Assert.Equal(before, MappedSections());
+        }
+    }
+}
