@@ -90,16 +90,14 @@ namespace Jack_Kinect
             speechFileHandle = SharedMemory.CreateFileMapping(NoFileHandle,
             0, FileProtection.ReadWrite, 0, speechSize, speechName);
 
-            // Create the mutex
-            speechMutexHandle = SharedMemory.CreateMutex(IntPtr.Zero, false, speechMutexName); 
-
-            // The mutex is created before this check runs, so if the mapping fails the constructor
-            // throws with the mutex handle still open.
             if (speechFileHandle == IntPtr.Zero)
             {
                 throw new System.Exception("SpeechFileHandle Open/Create error: " +
                 Marshal.GetLastWin32Error());
             }
+
+            // Create the mutex
+            speechMutexHandle = SharedMemory.CreateMutex(IntPtr.Zero, false, speechMutexName); 
 
             // Map the section object into our process memory
             speechFileMap = SharedMemory.MapViewOfFile(speechFileHandle,
@@ -115,14 +113,14 @@ namespace Jack_Kinect
             skelDataFileHandle = SharedMemory.CreateFileMapping(NoFileHandle,
             0, FileProtection.ReadWrite, 0, skelDataSize, skelDataName);
 
-            // Create the mutex
-            skelDataMutexHandle = SharedMemory.CreateMutex(IntPtr.Zero, false, skelDataMutexName); 
-
             if (skelDataFileHandle == IntPtr.Zero)
             {
                 throw new System.Exception("SkelDataFileHandle Open/Create error: " +
                 Marshal.GetLastWin32Error());
             }
+
+            // Create the mutex
+            skelDataMutexHandle = SharedMemory.CreateMutex(IntPtr.Zero, false, skelDataMutexName); 
 
             // Map the section object into our process memory
             skelDataFileMap = SharedMemory.MapViewOfFile(skelDataFileHandle,
@@ -152,9 +150,7 @@ namespace Jack_Kinect
                 SharedMemory.CloseHandle(speechMutexHandle);
             }
 
-            // The mutex handle is not reset here, so a second Dispose passes a closed handle to
-            // CloseHandle again.
-            speechFileMap = speechFileHandle = IntPtr.Zero;
+            speechFileMap = speechFileHandle = speechMutexHandle = IntPtr.Zero;
 
 
             if (skelDataFileMap != IntPtr.Zero)
@@ -172,7 +168,7 @@ namespace Jack_Kinect
                 SharedMemory.CloseHandle(skelDataMutexHandle);
             }
 
-            skelDataFileMap = skelDataFileHandle = IntPtr.Zero;
+            skelDataFileMap = skelDataFileHandle = skelDataMutexHandle = IntPtr.Zero;
         }
 
         public void WriteSpeechCommand(int command)

@@ -3,6 +3,7 @@ namespace Jack_Kinect.Tests
     using System;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
     using System.Runtime.Loader;
     using System.Text;
     using Xunit;
@@ -61,6 +62,32 @@ namespace Jack_Kinect.Tests
 
             Assert.Equal(before + 2, opened);
             Assert.Equal(before, MappedSections());
+        }
+
+        [Fact]
+        public void SectionThatCannotBeCreatedFailsFirstUseWithTheMappingsErrorCode()
+        {
+            // A directory where the speech section's object goes makes its mapping fail. The object
+            // that the shared instance maps is set aside meanwhile and put back under its name.
+            string path = "/dev/shm/Local_Jack_Speech", aside = path + ".aside";
+            bool existed = File.Exists(path);
+            if (existed) File.Move(path, aside);
+            Directory.CreateDirectory(path);
+            var context = new AssemblyLoadContext(null, true);
+            try
+            {
+                Type type = context.LoadFromAssemblyPath(typeof(SharedMemory).Assembly.Location).GetType(typeof(SharedMemory).FullName);
+                var error = Assert.Throws<TargetInvocationException>(() => type.GetProperty("Instance").GetValue(null));
+
+                var failure = Assert.IsType<TypeInitializationException>(error.InnerException);
+                Assert.Equal("SpeechFileHandle Open/Create error: 22", failure.InnerException.Message);
+            }
+            finally
+            {
+                Directory.Delete(path);
+                if (existed) File.Move(aside, path);
+                context.Unload();
+            }
         }
     }
 }
