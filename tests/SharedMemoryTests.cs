@@ -24,6 +24,12 @@ namespace Jack_Kinect.Tests
             return File.ReadLines("/proc/self/maps").Count(l => l.Contains("/dev/shm/Local_Jack_"));
         }
 
+        /// <summary>A fresh load of the assembly gets an instance of its own beside the shared one.</summary>
+        private static Type FreshType(AssemblyLoadContext context)
+        {
+            return context.LoadFromAssemblyPath(typeof(SharedMemory).Assembly.Location).GetType(typeof(SharedMemory).FullName);
+        }
+
         [Fact]
         public void SpeechCommandCarriesCountThatMovesOnWhenRepeated()
         {
@@ -50,9 +56,8 @@ namespace Jack_Kinect.Tests
         [Fact]
         public void FirstUseMapsBothSectionsAndDisposeReleasesThem()
         {
-            // A fresh load of the assembly gets an instance of its own beside the shared one.
             var context = new AssemblyLoadContext(null, true);
-            Type type = context.LoadFromAssemblyPath(typeof(SharedMemory).Assembly.Location).GetType(typeof(SharedMemory).FullName);
+            Type type = FreshType(context);
             int before = MappedSections();
 
             var instance = (IDisposable)type.GetProperty("Instance").GetValue(null);
@@ -76,7 +81,7 @@ namespace Jack_Kinect.Tests
             var context = new AssemblyLoadContext(null, true);
             try
             {
-                Type type = context.LoadFromAssemblyPath(typeof(SharedMemory).Assembly.Location).GetType(typeof(SharedMemory).FullName);
+                Type type = FreshType(context);
                 var error = Assert.Throws<TargetInvocationException>(() => type.GetProperty("Instance").GetValue(null));
 
                 var failure = Assert.IsType<TypeInitializationException>(error.InnerException);
