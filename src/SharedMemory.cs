@@ -202,8 +202,8 @@ namespace Jack_Kinect
 
             // Writes 2 * s.Length bytes into a 1024-byte view, and every float adds its text plus
             // a space. A message is only fully written while its length stays within 512
-            // characters.
-            Marshal.Copy(s.ToCharArray(), 0, this.skelDataFileMap, s.Length);
+            // characters; a longer one is cut at 512, so nothing is written past the view.
+            Marshal.Copy(s.ToCharArray(), 0, this.skelDataFileMap, Math.Min(s.Length, 512));
             ReleaseMutex(skelDataMutexHandle);
         }
 

@@ -4,6 +4,7 @@ namespace Jack_Kinect.Tests
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.InteropServices;
     using System.Runtime.Loader;
     using System.Text;
     using Xunit;
@@ -48,9 +49,17 @@ namespace Jack_Kinect.Tests
             string text = Read("Local_Jack_SkelData");
             uint count = uint.Parse(text.Split(' ')[0]);
             SharedMemory.Instance.WriteSkeletonData(new float[0]);
+            string empty = Read("Local_Jack_SkelData");
+
+            // Sixty values of ten characters and more fill the section, and nothing lands past its 1024 bytes.
+            var map = (IntPtr)typeof(SharedMemory).GetField("skelDataFileMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SharedMemory.Instance);
+            Marshal.WriteInt16(map, 1024, 0);
+            SharedMemory.Instance.WriteSkeletonData(Enumerable.Repeat(-0.12345679f, 60).ToArray());
 
             Assert.StartsWith($"{count} 3 {0.5f} {-1.25f} {2f} ", text);
-            Assert.StartsWith($"{count + 1} 0 ", Read("Local_Jack_SkelData"));
+            Assert.StartsWith($"{count + 1} 0 ", empty);
+            Assert.StartsWith($"{count + 2} 60 {-0.12345679f} ", Read("Local_Jack_SkelData"));
+            Assert.Equal(0, Marshal.ReadInt16(map, 1024));
         }
 
         [Fact]
