@@ -195,9 +195,9 @@ namespace Jack_Kinect
             // The layout is "count length v1 v2 ...", with each value in the current culture's
             // float format. The reader has to parse the same format.
             string s = skelCount.ToString() + " " + data.Count().ToString() + " ";
-            foreach (var i in data)
+            foreach (var value in data)
             {
-                s += ((float)i).ToString() + " ";
+                s += value.ToString() + " ";
             }
 
             // Writes 2 * s.Length bytes into a 1024-byte view, and every float adds its text plus
